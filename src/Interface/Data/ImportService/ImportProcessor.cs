@@ -63,9 +63,9 @@ namespace UBIK.Interface.Data.ImportService
 
       public override InterfaceStatus ImportDataToProxy(ImportObject _importObject, bool triggerAsyncImport = false)
       {
-         TImportObject importObject = (TImportObject) _importObject;
          try
          {
+            TImportObject importObject = (TImportObject) _importObject;
             ProxyManager pMan = Environment.GetProxyManager();
 
             ImportStatus status;
@@ -116,10 +116,12 @@ namespace UBIK.Interface.Data.ImportService
 
       public override void ImportProxies()
       {
-         // Once set, this flag stays true, so later background batches also skip requeueing and
-         // PostProcess.
+         // The flag holds for this run only, so later background batches still requeue and run
+         // PostProcess; the run leaves no import running.
          SynchronousImport = true;
          import();
+         SynchronousImport = false;
+         IsImportRunning = false;
       }
 
       public override bool PostProcessing()
