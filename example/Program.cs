@@ -132,7 +132,7 @@ namespace Example
          Thread.Sleep(1500);
          PrintValues(server, points);
          device["40001"] = 13.0;
-         Thread.Sleep(1000);
+         Thread.Sleep(1500);
          PrintValues(server, points);
          PrintStatus(server.GetStatus());
          server.Shutdown();
