@@ -37,7 +37,7 @@ namespace UBIK.Content
          {
             lock (this.values)
                this.values[name] = value;
-            this.saved = false;
+            this.Changed();
          }
       }
 
