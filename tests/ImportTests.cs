@@ -150,6 +150,34 @@ namespace Tests
          Assert.Equal(2, this.Proxies().Length);
       }
 
+      private class RequestingDuringPostProcess : EquipmentImportProcessor
+      {
+         public RequestingDuringPostProcess(UBIKEnvironment environment) : base(environment)
+         {
+         }
+
+         protected override bool PostProcess()
+         {
+            if (this.PostProcessRuns == 0)
+               this.ImportDataToProxy(Record("Tag", "P-2"), true);
+            return base.PostProcess();
+         }
+      }
+
+      [Fact]
+      public void RequestDuringPostProcessGivesOneMoreBatch()
+      {
+         RequestingDuringPostProcess processor = new RequestingDuringPostProcess(this.environment);
+         using (CountdownEvent finished = new CountdownEvent(2))
+         {
+            processor.ImportFinished += (sender, args) => finished.Signal();
+            processor.ImportDataToProxy(Record("Tag", "P-1"), true);
+            Assert.True(finished.Wait(10000));
+         }
+         Assert.Equal(2, processor.PostProcessRuns);
+         Assert.All(this.Proxies(), p => Assert.Equal(ProxyImportStatus.Imported, p.ImportStatus));
+      }
+
       [Fact]
       public void ValidatorOfTheTypeAcceptsOrRefusesARequest()
       {

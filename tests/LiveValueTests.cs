@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -28,14 +29,58 @@ namespace Tests
 
       private readonly MetaClass pointClass;
 
-      private readonly DeviceLiveValueServer server;
+      private readonly CountingServer server;
 
       public LiveValueTests()
       {
          this.serverClass = new MetaClass(this.environment, DeviceLiveValueServer.ServerClassUid);
          this.pointClass = new MetaClass(this.environment, DeviceLiveValueServer.DataPointClassUid);
-         this.server = new DeviceLiveValueServer(this.device);
+         this.server = new CountingServer(this.device);
          this.server.InitLiveValueServer(this.environment);
+      }
+
+      /// <summary>
+      /// The example's server whose services count the connections that they opened and did not
+      /// close.
+      /// </summary>
+      private class CountingServer : DeviceLiveValueServer
+      {
+         private readonly IDictionary<String, object> device;
+
+         public int OpenConnections;
+
+         public CountingServer(IDictionary<String, object> device) : base(device)
+         {
+            this.device = device;
+         }
+
+         protected override DataService CreateDataService(ILiveValueServerConfiguration server, List<IDataPointConfiguration> dataPoints)
+         {
+            return new CountingService(this, server, dataPoints);
+         }
+
+         private class CountingService : DeviceDataService
+         {
+            private readonly CountingServer owner;
+
+            public CountingService(CountingServer owner, ILiveValueServerConfiguration config, List<IDataPointConfiguration> dataPoints)
+               : base(config, dataPoints, owner.device)
+            {
+               this.owner = owner;
+            }
+
+            public override Boolean OpenConnection()
+            {
+               Interlocked.Increment(ref this.owner.OpenConnections);
+               return true;
+            }
+
+            public override Boolean CloseConnection()
+            {
+               Interlocked.Decrement(ref this.owner.OpenConnections);
+               return true;
+            }
+         }
       }
 
       public void Dispose()
@@ -150,6 +195,8 @@ namespace Tests
 
          Assert.StartsWith("Global Read Error", this.server.GetStatus().Errors.First());
          Assert.StartsWith("Global Read Error", reported);
+         this.server.Shutdown();
+         Assert.Equal(0, this.server.OpenConnections);
       }
 
       [Fact]

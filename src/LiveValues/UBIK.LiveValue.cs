@@ -89,8 +89,11 @@ namespace UBIK.LiveValues
                result.DataPoints += kvp.Value.NumberOfDataPoints();
          }
 
-         if (mErrorTexts != null)
-            result.Errors = mErrorTexts.ToArray();
+         lock (this.dataPointLock)
+         {
+            if (mErrorTexts != null)
+               result.Errors = mErrorTexts.ToArray();
+         }
 
          // Running means at least one service was started and stayed active; a configured but
          // inactive server does not count.
@@ -216,7 +219,7 @@ namespace UBIK.LiveValues
          }
 
          // Collections are replaced under the data point lock because AddDataPointConfigurations
-         // fills mDataPointConfigs under the same lock.
+         // fills mDataPointConfigs and the poll threads fill mErrorTexts under the same lock.
          lock (this.dataPointLock)
          {
             // recreate all collections
@@ -362,8 +365,11 @@ namespace UBIK.LiveValues
       {
          // Messages are kept only while the server is started; after Shutdown they are only
          // forwarded through the event.
-         if (mErrorTexts != null)
-            mErrorTexts.Add(message);
+         lock (this.dataPointLock)
+         {
+            if (mErrorTexts != null)
+               mErrorTexts.Add(message);
+         }
 
          this.InternalOnServiceError(message, exc);
       }
@@ -730,35 +736,42 @@ namespace UBIK.LiveValues
       {
          try
          {
-            if (this.OpenConnection())
+            try
             {
-               // The dictionary is walked without valueLock; entries are only added in the
-               // constructor.
-               foreach (var thisVar in this.m_values.Values)
+               if (this.OpenConnection())
                {
-                  // check if variable is to sync with server
-                  if (thisVar.SyncFromServer())
+                  // The dictionary is walked without valueLock; entries are only added in the
+                  // constructor.
+                  foreach (var thisVar in this.m_values.Values)
                   {
-                     ILiveValueInformation info = this.ReadValue(thisVar);
-
-                     // A null read keeps the previous value, so a failed read leaves the last good
-                     // value in place.
-                     if (info != null)
+                     // check if variable is to sync with server
+                     if (thisVar.SyncFromServer())
                      {
-                        thisVar.Value = info;
+                        ILiveValueInformation info = this.ReadValue(thisVar);
+
+                        // A null read keeps the previous value, so a failed read leaves the last
+                        // good value in place.
+                        if (info != null)
+                        {
+                           thisVar.Value = info;
+                        }
+                        thisVar.Synced();
                      }
-                     thisVar.Synced();
-                  }
-                  else
-                  {
-                     // increase age counter
-                     thisVar.Age++;
+                     else
+                     {
+                        // increase age counter; a point never read keeps its marker
+                        if (thisVar.Age != NEVERREAD_AGE)
+                           thisVar.Age++;
+                     }
                   }
                }
             }
-
-            // The connection is closed after every cycle, also when opening it failed.
-            this.CloseConnection();
+            finally
+            {
+               // The connection is closed after every cycle, also when opening it failed or a
+               // read threw.
+               this.CloseConnection();
+            }
          }
          catch (Exception exc)
          {

@@ -99,6 +99,9 @@ namespace UBIK.Interface.Data.ImportService
             if (!proxy.IsSaved())
                success &= proxy.Save();
 
+            if (!success)
+               return new InterfaceStatus(ImportStatus.Error);
+
             if (triggerAsyncImport)
             {
                triggerImport();
@@ -198,7 +201,14 @@ namespace UBIK.Interface.Data.ImportService
          if (!SynchronousImport)
             PostProcess();
 
-         this.IsImportRunning = false;
+         lock (lockobj)
+         {
+            this.IsImportRunning = false;
+            // A request that came after the check above found the import running and was only
+            // queued, so it starts its batch now.
+            if (IsImportQueued && !SynchronousImport)
+               startImport();
+         }
          RaiseImportFinishedEvent(this, e);
       }
    }
