@@ -184,15 +184,14 @@ namespace UBIK.Interface.Data.ImportService
       {
          importBatchFinished -= onImportBatchFinished;
 
-         // Local scope
-         bool querrySynchImport = false;
+         bool startQueuedBatch = false;
          lock (lockobj)
          {
             // A queued request starts another batch instead of finishing, so PostProcess runs once
             // after the last batch.
-            querrySynchImport = IsImportQueued && !SynchronousImport;
+            startQueuedBatch = IsImportQueued && !SynchronousImport;
          }
-         if (querrySynchImport)
+         if (startQueuedBatch)
          {
             startImport();
             return;
