@@ -274,7 +274,7 @@ namespace UBIK.LiveValues
                            mServices.Add(config.UID, newService);
 
                            this.AddServiceThread(newService);
-                        };
+                        }
                      }
                   }
                }
@@ -665,7 +665,7 @@ namespace UBIK.LiveValues
          return config.UID.ToString();
       }
 
-      #region FAs
+      #region Connection
 
       /// <summary>
       /// Opens the connection to the OPC server.
@@ -679,7 +679,7 @@ namespace UBIK.LiveValues
       /// <returns></returns>
       public abstract Boolean CloseConnection();
 
-      #endregion FAs
+      #endregion Connection
 
       #region Properties
 
